@@ -48,10 +48,10 @@ namespace Zenmero
 		/// </summary>
 		static private string s_cSharpHeader = " using System;  using SWDotNet;  using Zenmero; ";
 		/// <summary>
-		/// Prepended with no newline, so a user script's own Imports or using lines come after
-		/// these and still compile.
+		/// Prepended with no newline and ended by the statement separator ':', so a user script's
+		/// own Imports or Class lines come after these on line 1 and still compile.
 		/// </summary>
-		static private string s_vbNetHeader  = " Imports System , SWDotNet , Zenmero "; 
+		static private string s_vbNetHeader  = " Imports System , SWDotNet , Zenmero : "; 
 		
 		/// <summary>
 		/// Code header that is used when compiling within this class.  This is the header
