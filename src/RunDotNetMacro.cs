@@ -153,21 +153,24 @@ namespace Zenmero
 		/// <summary>
 		/// timeoutCallback() is a method that is generated when a timeout occurs.  This method
 		/// will be called in the case that a user script attempts to execute past the 
-		/// timeout interval. If so, the thread running the user script is is destroyed.
+		/// timeout interval. If so, the thread running the user script is aborted.
 		/// </summary>
 		public void timeoutCallback(Object s)
 		{
-			// m_currentThread is set only while a script method runs; a timer firing after it is
-			// cleared does nothing.
-			if(m_currentThread != null)
+			// m_currentThread is set only while a script method runs, and run clears it under this
+			// lock, so a timer firing after that does nothing.
+			lock(this)
 			{
-				if (m_errors == null)
-				m_errors = new DynamicGatewayErrors();
+				if(m_currentThread != null)
+				{
+					if (m_errors == null)
+					m_errors = new DynamicGatewayErrors();
 
-				m_errors.addError("User script timed out", null,-1);
-				// Abort raises ThreadAbortException on the script thread, which reaches run's
-				// catches through reflection and is re-raised at the end of each catch block.
-				m_currentThread.Abort();
+					m_errors.addError("User script timed out", null,-1);
+					// Abort raises ThreadAbortException on the script thread, the caller's own; run's
+					// catches record it and reset the abort, so the caller gets the gateway exception.
+					m_currentThread.Abort();
+				}
 			}
 		}
 
@@ -266,14 +269,16 @@ namespace Zenmero
 							// Clearing the thread and disposing the timer before rethrowing keeps
 							// a late timeout from aborting the caller's thread after the script
 							// has ended.
-							m_currentThread = null;
+							lock(this)
+								m_currentThread = null;
 							if(t != null)
 								t.Dispose();
 							throw;
 						}
 
 						// get rid of timeout on return.
-						m_currentThread = null;
+						lock(this)
+							m_currentThread = null;
 						if (t != null)
 							t.Dispose();
 					}
@@ -313,6 +318,8 @@ namespace Zenmero
 				// Exceptions thrown by the script arrive wrapped by Invoke; the inner exception
 				// has the user's message and stack.
 				m_errors.addError("Runtime error in " + m_language + " script: \r\n" + e.InnerException.Message, e.InnerException.Source + "\r\n" + e.InnerException.StackTrace, -1);
+				if(e.InnerException is ThreadAbortException)
+					Thread.ResetAbort();
 			}
 			catch (Exception e)
 			{
@@ -320,6 +327,9 @@ namespace Zenmero
 					m_errors = new DynamicGatewayErrors();
 
 				m_errors.addError("Internal Error while attempting to execute " + m_language + " script.", e.Message, -1);
+				// a timeout's abort stops here, so the caller's thread goes on.
+				if(e is ThreadAbortException)
+					Thread.ResetAbort();
 			}
 			catch 
 			{

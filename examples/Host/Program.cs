@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 
 namespace Zenmero.Examples
 {
@@ -34,20 +33,7 @@ namespace Zenmero.Examples
 					for(int i = 4; i < args.Length; i++)
 						macro.addAssemblyRef(args[i]);
 
-					// A timeout aborts the thread that called run(), so it gets a thread of its own.
-					string text = File.ReadAllText(args[2]);
-					Thread runner = new Thread(delegate()
-					{
-						try
-						{
-							macro.run(args[1], text);
-						}
-						catch(DynamicGatewayException)
-						{
-						}
-					});
-					runner.Start();
-					runner.Join();
+					macro.run(args[1], File.ReadAllText(args[2]));
 				}
 				catch(DynamicGatewayException)
 				{

@@ -22,26 +22,21 @@ namespace Zenmero.Tests
 		}
 
 		/// <summary>
-		/// Runs the script on a thread of its own, as a timeout aborts the calling thread, and
-		/// returns what it printed; a DynamicGatewayException leaves the errors in the runner.
+		/// Runs the script and returns what it printed; a DynamicGatewayException leaves the
+		/// errors in the runner.
 		/// </summary>
 		private string run(RunDotNetMacro macro, string start, string text)
 		{
 			StringWriter output = new StringWriter();
 			TextWriter console = Console.Out;
 			Console.SetOut(output);
-			Thread runner = new Thread(delegate()
+			try
 			{
-				try
-				{
-					macro.run(start, text);
-				}
-				catch(DynamicGatewayException)
-				{
-				}
-			});
-			runner.Start();
-			runner.Join();
+				macro.run(start, text);
+			}
+			catch(DynamicGatewayException)
+			{
+			}
 			Console.SetOut(console);
 			return output.ToString();
 		}
@@ -117,9 +112,25 @@ namespace Zenmero.Tests
 		[Fact]
 		public void timeoutAbortsALongScriptButNotAShortOne()
 		{
+			// The timeout aborts the calling thread, which still ends with the gateway exception;
+			// a thread of its own keeps an abort that escapes run from reaching the test runner.
 			RunDotNetMacro macro = init("csharp.net", 1500);
 			DateTime start = DateTime.Now;
-			run(macro, "N.C.Go", "namespace N { public class C { public void Go() { while(true) {} } } }");
+			Exception caught = null;
+			Thread runner = new Thread(delegate()
+			{
+				try
+				{
+					macro.run("N.C.Go", "namespace N { public class C { public void Go() { while(true) {} } } }");
+				}
+				catch(Exception e)
+				{
+					caught = e;
+				}
+			});
+			runner.Start();
+			runner.Join();
+			Assert.IsType<DynamicGatewayException>(caught);
 			Assert.InRange((DateTime.Now - start).TotalSeconds, 1, 30);
 			Assert.Equal("User script timed out", macro.getErrors().errorType(0));
 
