@@ -256,7 +256,7 @@ namespace Zenmero
 
 							// Including Static lets a static start method run; Invoke then ignores
 							// runInstance.
-							BindingFlags bFlags = (BindingFlags)(BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static);
+							BindingFlags bFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static;
 
 							// get the run method and invoke run on it!
 							runMethodReflectionInfo = runInstance.GetType().GetMethod(runMethod, bFlags);
