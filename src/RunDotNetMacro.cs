@@ -34,7 +34,7 @@ namespace Zenmero
 		private CompilerParameters   m_compileParams = null;
 
 		// timeout interval - default is forever
-		private int m_timeoutInterval = -1;
+		private int m_timeoutInterval = Timeout.Infinite;
 		// current thread executing script 
 		private Thread         m_currentThread = null;
 
@@ -233,9 +233,9 @@ namespace Zenmero
 						if(m_timeoutInterval > 0)
 						{
 							TimerCallback tc = new TimerCallback(timeoutCallback);
-							// Fires once after m_timeoutInterval ms; the period -1 turns off
-							// repeating.
-							t = new Timer(tc,m_Statit, m_timeoutInterval, -1);
+							// Fires once after m_timeoutInterval ms; the period Timeout.Infinite
+							// turns off repeating.
+							t = new Timer(tc,m_Statit, m_timeoutInterval, Timeout.Infinite);
 						}
 
 						try 
