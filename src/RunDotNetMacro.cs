@@ -71,13 +71,13 @@ namespace Zenmero
 		/// </summary>
 		/// <param name="lang"></a>: language type - either vb.net, or csharp.net.
 		/// <param name="statitRef"></a>: Passed in reference to the Statit instance.
-		/// <param name="ti"></a>: Timeout interval - determines the length of time a user script will run.
-		/// <param name="StatitInstallDir"></a>:  Path description where statit was installed on the local machine.
-		/// <param name="CompTempDir"></a>: Path description of a temporary directory for debugging.
-		public void init(string lang, SWDotNet.ISWDotNet statitRef, int ti, string StatitInstallDir, string compTempDir)
+		/// <param name="timeoutInterval"></a>: Timeout interval - determines the length of time a user script will run.
+		/// <param name="statitInstallDir"></a>:  Path description where statit was installed on the local machine.
+		/// <param name="compTempDir"></a>: Path description of a temporary directory for debugging.
+		public void init(string lang, SWDotNet.ISWDotNet statitRef, int timeoutInterval, string statitInstallDir, string compTempDir)
 		{
 			m_language = lang;
-			m_timeoutInterval = ti;
+			m_timeoutInterval = timeoutInterval;
 
 			try
 			{
@@ -124,9 +124,9 @@ namespace Zenmero
 					m_compileParams.TempFiles = new TempFileCollection(compTempDir, false);
 				}
 				
-				// StatitInstallDir is joined directly, so it must end in a path separator.
-				m_compileParams.ReferencedAssemblies.Add(StatitInstallDir + "SWDotNet.dll");
-				m_compileParams.ReferencedAssemblies.Add(StatitInstallDir + "DotNetScripting.dll");
+				// statitInstallDir is joined directly, so it must end in a path separator.
+				m_compileParams.ReferencedAssemblies.Add(statitInstallDir + "SWDotNet.dll");
+				m_compileParams.ReferencedAssemblies.Add(statitInstallDir + "DotNetScripting.dll");
 				m_compileParams.ReferencedAssemblies.Add("System.dll");
 				m_compileParams.ReferencedAssemblies.Add("System.Windows.Forms.dll");
 				m_compileParams.ReferencedAssemblies.Add("mscorlib.dll");
@@ -155,7 +155,7 @@ namespace Zenmero
 		/// will be called in the case that a user script attempts to execute past the 
 		/// timeout interval. If so, the thread running the user script is aborted.
 		/// </summary>
-		public void timeoutCallback(Object s)
+		public void timeoutCallback(Object state)
 		{
 			// m_currentThread is set only while a script method runs, and run clears it under this
 			// lock, so a timer firing after that does nothing.
