@@ -70,10 +70,10 @@ namespace Zenmero
 		/// <summary>
 		/// addError() - adds an error record to the structure.
 		/// </summary>
-		/// <param name="errorType"></a>: Type of error - Compile, System, Runtime, General
-		/// <param name="description"></a>: Description of the error - musty be NULL terminated.
-		/// <param name="location"></a>: Location of error - If applicable, the line number within the .NET code
-		///	that generated the error. -1 if not used.
+		/// <param name="errorType">Type of error - Compile, System, Runtime, General</param>
+		/// <param name="description">Description of the error, or null.</param>
+		/// <param name="location">Location of error - If applicable, the line number within the .NET code
+		///	that generated the error. -1 if not used.</param>
 		public void addError(string errorType, string description, int location)
 		{
 			// Records are never removed, so the list only grows until the owning runner drops this
@@ -86,7 +86,7 @@ namespace Zenmero
 		/// <summary>
 		/// Error Type for the passed in index.
 		/// </summary>
-		/// <param name="index"></a>: index for the error you wish to know the type for.
+		/// <param name="index">index for the error you wish to know the type for.</param>
 		public string errorType(int index)
 		{
 			// An out-of-range index, negative or too large, returns null instead of throwing, so
@@ -104,7 +104,7 @@ namespace Zenmero
 		/// <summary>
 		/// Error  description for the passed in index. 
 		/// </summary>
-		/// <param name="index"></a> Index of the error you wish the descriptin for.
+		/// <param name="index">Index of the error you wish the description for.</param>
 		public string description(int index)
 		{
 			if(index < m_errorCount && index >= 0)

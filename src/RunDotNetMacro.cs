@@ -69,11 +69,11 @@ namespace Zenmero
 		/// <summary>
 		/// init() initializes class for use. 
 		/// </summary>
-		/// <param name="lang"></a>: language type - either vb.net, or csharp.net.
-		/// <param name="statitRef"></a>: Passed in reference to the Statit instance.
-		/// <param name="timeoutInterval"></a>: Timeout interval - determines the length of time a user script will run.
-		/// <param name="statitInstallDir"></a>:  Path description where statit was installed on the local machine.
-		/// <param name="compTempDir"></a>: Path description of a temporary directory for debugging.
+		/// <param name="lang">language type - either vb.net, or csharp.net.</param>
+		/// <param name="statitRef">Passed in reference to the Statit instance.</param>
+		/// <param name="timeoutInterval">Timeout interval - determines the length of time a user script will run.</param>
+		/// <param name="statitInstallDir">Path description where statit was installed on the local machine.</param>
+		/// <param name="compTempDir">Path description of a temporary directory for debugging.</param>
 		public void init(string lang, SWDotNet.ISWDotNet statitRef, int timeoutInterval, string statitInstallDir, string compTempDir)
 		{
 			m_language = lang;
@@ -180,8 +180,8 @@ namespace Zenmero
 		/// are populated.  The start location is passed in so any UDM library
 		/// containing multiple functions can be called.
 		/// </summary>
-		/// <param name="runFunc"></a>: User script start location.
-		/// <param name="text"></a>: User script code 
+		/// <param name="runFunc">User script start location.</param>
+		/// <param name="text">User script code</param>
 		public void run(string runFunc, string text)
 		{
 			try
